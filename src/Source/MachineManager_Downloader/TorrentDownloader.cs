@@ -1,0 +1,84 @@
+using MachineManager.Helpers;
+using Ragnar;
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+namespace MachineManager.Downloader
+{
+    public class TorrentDownloader : Downloader
+    {
+        public override string Type { get; } = "Torrent Download";
+
+        public override string TypeIconResourceName { get; } = "appbar_cloud_download";
+
+        public override async Task Start()
+        {
+            using (var session = new Session())
+            {
+                this.State = States.Checking;
+
+                session.ListenOn(6881, 6889);
+
+                var arguments = new AddTorrentParams()
+                {
+                    SavePath = this.ToFolder,
+                    Url = this.FromUrl
+                };
+
+                // The path where to torrent will be opened (for selective downloading, you normally should select this when building the torrent)
+                this.Path = this.ToFolder;
+
+                var handle = session.AddTorrent(arguments);
+
+                bool HasMetadata = false;
+                using (var t = handle.QueryStatus())
+                {
+                    this.Name = t.Name;
+                }
+
+                int lastDownloadRate = 0;
+                while (true)
+                {
+                    var s = handle.QueryStatus();
+
+                    if (s.HasMetadata == true && HasMetadata == false)
+                    {
+                        HasMetadata = true;
+
+                        this.Name = s.Name;
+                    }
+
+                    if (s.Paused == true && this.State != States.Paused)
+                    {
+                        this.State = States.Paused;
+                    }
+                    if (s.State == TorrentState.Downloading && this.State != States.Downloading)
+                    {
+                        this.State = States.Downloading;
+                    }
+
+                    if (s.IsSeeding == true)
+                    {
+                        this.State = States.Complete;
+                        break;
+                    }
+
+                    if (lastDownloadRate != s.DownloadRate)
+                    {
+                        lastDownloadRate = s.DownloadRate;
+                        this.Speed = Format.NumberToFilesize(s.DownloadRate);
+
+                        // Update the downloader
+                        Update();
+                    }
+
+                    this.Percentage = (int)(s.Progress * 100.0f);
+                    this.PercentagePrecise = (float)(s.Progress * 100.0f);
+
+                    await Task.Delay(100);
+                }
+            }
+        }
+    }
+}
