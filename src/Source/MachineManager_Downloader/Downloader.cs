@@ -481,7 +481,10 @@ namespace MachineManager.Downloader
 
         public Task Download(string url, string folder)
         {
-            throw new NotImplementedException();
+            this.FromUrl = url;
+            this.ToFolder = folder;
+
+            return this.Start();
         }
 
         public void Delete()

@@ -12,6 +12,13 @@ namespace MachineManager.Downloader
 
         public override string TypeIconResourceName { get; } = "appbar_cloud_download";
 
+        public override bool Pausable { get; } = true;
+
+        public override bool Resumable { get; } = false;
+
+        private TorrentHandle handle = null;
+        private volatile bool cancelled = false;
+
         public override async Task Start()
         {
             using (var session = new Session())
@@ -29,7 +36,7 @@ namespace MachineManager.Downloader
                 // The path where to torrent will be opened (for selective downloading, you normally should select this when building the torrent)
                 this.Path = this.ToFolder;
 
-                var handle = session.AddTorrent(arguments);
+                this.handle = session.AddTorrent(arguments);
 
                 bool HasMetadata = false;
                 using (var t = handle.QueryStatus())
@@ -40,6 +47,12 @@ namespace MachineManager.Downloader
                 int lastDownloadRate = 0;
                 while (true)
                 {
+                    if (this.cancelled == true)
+                    {
+                        this.State = States.Stopped;
+                        break;
+                    }
+
                     var s = handle.QueryStatus();
 
                     if (s.HasMetadata == true && HasMetadata == false)
@@ -53,10 +66,13 @@ namespace MachineManager.Downloader
                     {
                         this.State = States.Paused;
                     }
-                    if (s.State == TorrentState.Downloading && this.State != States.Downloading)
+                    if (s.Paused == false && s.State == TorrentState.Downloading && this.State != States.Downloading)
                     {
                         this.State = States.Downloading;
                     }
+
+                    this.Percentage = (int)(s.Progress * 100.0f);
+                    this.PercentagePrecise = (float)(s.Progress * 100.0f);
 
                     if (s.IsSeeding == true)
                     {
@@ -73,12 +89,27 @@ namespace MachineManager.Downloader
                         Update();
                     }
 
-                    this.Percentage = (int)(s.Progress * 100.0f);
-                    this.PercentagePrecise = (float)(s.Progress * 100.0f);
-
                     await Task.Delay(100);
                 }
             }
+        }
+
+        public override Task Pause()
+        {
+            this.handle.Pause();
+            return Task.CompletedTask;
+        }
+
+        public override Task Unpause()
+        {
+            this.handle.Resume();
+            return Task.CompletedTask;
+        }
+
+        public override Task Cancel()
+        {
+            this.cancelled = true;
+            return Task.CompletedTask;
         }
     }
 }

@@ -14,6 +14,11 @@ namespace MachineManager.Downloader
 
         public override string TypeIconResourceName { get; } = "appbar_download";
 
+        // WebClient can neither pause nor resume a download
+        public override bool Pausable { get; } = false;
+
+        public override bool Resumable { get; } = false;
+
         private WebClient client = new WebClient();
 
         public WebDownloader() : base()
