@@ -110,7 +110,10 @@ namespace Ragnar
                     }
                 }
                 this.downloadRate = 0;
-                this.state = this.stopped ? this.state : TorrentState.Seeding;
+                if (!this.stopped)
+                {
+                    this.state = TorrentState.Seeding;
+                }
             }
             catch (Exception)
             {

@@ -11,16 +11,26 @@ namespace MachineManager.Downloader.Tests
         private string torrent = Path.GetTempFileName();
 
         // Writes a .torrent for file.bin whose web seed is the given url-list
-        private TorrentDownloader Torrent(string urlList)
+        private void WriteTorrent(string urlList)
         {
             File.WriteAllText(this.torrent, "d8:url-list" + urlList + "4:infod6:lengthi" + Server.Content.Length + "e4:name8:file.binee");
-            return new TorrentDownloader();
+        }
+
+        // Starts a download from the slow web seed and waits until it is downloading
+        private async Task<Task> StartSlow(TorrentDownloader downloader)
+        {
+            string seed = this.server.Url + "slow/";
+            this.WriteTorrent(seed.Length + ":" + seed);
+            var download = downloader.Download(this.torrent, this.server.Folder);
+            await Server.Until(() => downloader.State == States.Downloading);
+            return download;
         }
 
         [Fact]
         public async Task DownloadEndsComplete()
         {
-            var downloader = this.Torrent("l" + this.server.Url.Length + ":" + this.server.Url + "e");
+            this.WriteTorrent("l" + this.server.Url.Length + ":" + this.server.Url + "e");
+            var downloader = new TorrentDownloader();
 
             await downloader.Download(this.torrent, this.server.Folder);
 
@@ -33,10 +43,8 @@ namespace MachineManager.Downloader.Tests
         [Fact]
         public async Task PauseStaysPausedUntilUnpause()
         {
-            string seed = this.server.Url + "slow/";
-            var downloader = this.Torrent(seed.Length + ":" + seed);
-            var download = downloader.Download(this.torrent, this.server.Folder);
-            await Server.Until(() => downloader.State == States.Downloading);
+            var downloader = new TorrentDownloader();
+            var download = await this.StartSlow(downloader);
 
             await downloader.Pause();
             await Server.Until(() => downloader.State == States.Paused);
@@ -52,10 +60,8 @@ namespace MachineManager.Downloader.Tests
         [Fact]
         public async Task CancelEndsStopped()
         {
-            string seed = this.server.Url + "slow/";
-            var downloader = this.Torrent(seed.Length + ":" + seed);
-            var download = downloader.Download(this.torrent, this.server.Folder);
-            await Server.Until(() => downloader.State == States.Downloading);
+            var downloader = new TorrentDownloader();
+            var download = await this.StartSlow(downloader);
 
             await downloader.Cancel();
             await download;

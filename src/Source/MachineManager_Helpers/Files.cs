@@ -9,10 +9,10 @@ namespace MachineManager.Helpers
         {
             string name = Path.GetFileNameWithoutExtension(filename);
             string extension = Path.GetExtension(filename);
-            string path = Path.Combine(directory, filename);
+            string path = filename.Length == 0 ? null : Path.Combine(directory, filename);
 
             // Count up to the first free " (n)"; an empty filename names no file of its own
-            for (int n = 1; filename.Length == 0 && n == 1 || File.Exists(path) || Directory.Exists(path); n++)
+            for (int n = 1; path == null || File.Exists(path) || Directory.Exists(path); n++)
             {
                 path = Path.Combine(directory, String.Format("{0} ({1}){2}", name, n, extension).TrimStart());
             }
