@@ -16,7 +16,7 @@ namespace MachineManager.Downloader.Tests
             var downloader = new WebDownloader();
             collection.Add(downloader);
 
-            await downloader.Download(this.server.Url + "file.bin", this.server.Folder);
+            await downloader.Download(this.server.Url + "file.bin?id=1", this.server.Folder);
             await Server.Until(() => collection.Completed && downloader.Percentage == 100);
 
             await collection.WaitForCompletion();

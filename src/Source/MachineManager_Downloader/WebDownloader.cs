@@ -40,7 +40,7 @@ namespace MachineManager.Downloader
             }
 
             // Try to figure out a path for the file or directory
-            this.Name = System.IO.Path.GetFileName(this.FromUrl);
+            this.Name = System.IO.Path.GetFileName(this.FromUrl.Split('?')[0]);
             if (this.Name.Length == 0 && this.EnsureUniqueName == false)
             {
                 throw new Exception(String.Format("Could not find out file name for url: '{0}'", this.FromUrl));
