@@ -38,7 +38,7 @@ namespace MachineManager.Downloader
 
                 this.handle = session.AddTorrent(arguments);
 
-                bool HasMetadata = false;
+                bool hasMetadata = false;
                 using (var t = handle.QueryStatus())
                 {
                     this.Name = t.Name;
@@ -55,9 +55,9 @@ namespace MachineManager.Downloader
 
                     var s = handle.QueryStatus();
 
-                    if (s.HasMetadata == true && HasMetadata == false)
+                    if (s.HasMetadata == true && hasMetadata == false)
                     {
-                        HasMetadata = true;
+                        hasMetadata = true;
 
                         this.Name = s.Name;
                     }
@@ -72,7 +72,7 @@ namespace MachineManager.Downloader
                     }
 
                     this.Percentage = (int)(s.Progress * 100.0f);
-                    this.PercentagePrecise = (float)(s.Progress * 100.0f);
+                    this.PercentagePrecise = s.Progress * 100.0f;
 
                     if (s.IsSeeding == true)
                     {

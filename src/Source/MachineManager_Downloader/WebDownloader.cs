@@ -101,7 +101,7 @@ namespace MachineManager.Downloader
         private void Client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             Percentage = e.ProgressPercentage;
-            PercentagePrecise = (float)e.BytesReceived / (float)e.TotalBytesToReceive * 100f;
+            PercentagePrecise = (float)e.BytesReceived / e.TotalBytesToReceive * 100f;
 
             this.numBytesReceivedTotal = e.BytesReceived;
         }
