@@ -133,15 +133,15 @@ namespace MachineManager.Downloader
 
         private void UpdateSpeed()
         {
-            var averages = new List<long>();
+            var speeds = new List<long>();
 
             // Check each task in the queue
             foreach (var task in this.downloads)
             {
-                averages.Add(task.SpeedBytes);
+                speeds.Add(task.SpeedBytes);
             }
 
-            this.Speed = Format.NumberToFilesize(averages.Average());
+            this.Speed = Format.NumberToFilesize(speeds.Average());
         }
 
         private void Update()
